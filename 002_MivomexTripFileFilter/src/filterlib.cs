@@ -136,7 +136,32 @@ public enum AdapterOutputType
 	/// <summary>
 	/// <para>Indicates that the file is to be converted to XML.</para>
 	/// </summary>
-	Xml = 5
+	Xml = 5,
+
+	/// <summary>
+	/// <para>Indicates that the file is to be converted to an image or, where it has none, to text.</para>
+	/// </summary>
+	ImageOrText = 6,
+
+	/// <summary>
+	/// <para>Indicates that the file is to be converted to an image.</para>
+	/// </summary>
+	Image = 7,
+
+	/// <summary>
+	/// <para>Indicates that the file is to be converted to an image together with the letters on it.</para>
+	/// </summary>
+	ImageLetters = 8,
+
+	/// <summary>
+	/// <para>Indicates that the file is to be converted to PDF/A.</para>
+	/// </summary>
+	ConvertToPdfA = 9,
+
+	/// <summary>
+	/// <para>Indicates that an image is to be kept in its original image format.</para>
+	/// </summary>
+	KeepOriginalImageFormat = 10
 	}
 
 /// <summary>

@@ -1,8 +1,8 @@
 using System;
 
 /// <summary>
-/// Entry points for the native filter. Each call except the load, version and error queries first
-/// checks that an adapter wrapper is current, and otherwise records error 2003 and returns it.
+/// Entry points for the native filter. Each call except the load, version and error queries and the
+/// log callback first checks that an adapter wrapper is current, and otherwise records error 2003 and returns it.
 /// </summary>
 internal class Module1
 {
@@ -107,5 +107,40 @@ internal class Module1
             return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFIConvert(hFileConvHandle, filename);
+    }
+
+    internal unsafe static int SetConversionCallback(void* callback, void* userdata)
+    {
+        if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
+        {
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+        }
+        return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFISetConversionCallback(callback, userdata);
+    }
+
+    internal unsafe static int SetPropertyCallback(void* callback, void* userdata)
+    {
+        if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
+        {
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+        }
+        return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFISetPropertyCallback(callback, userdata);
+    }
+
+    internal unsafe static int SetReadCallback(void* callback, void* userdata)
+    {
+        if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
+        {
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+        }
+        return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFISetReadCallback(callback, userdata);
+    }
+
+    /// <summary>
+    /// Like the error queries, this works with no adapter loaded.
+    /// </summary>
+    internal unsafe static int SetLogCallback(void* callback, int loglevel)
+    {
+        return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.FIFISetLogCallback(callback, loglevel);
     }
 }

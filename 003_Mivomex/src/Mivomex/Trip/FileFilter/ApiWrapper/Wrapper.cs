@@ -235,9 +235,9 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 			SetError(0, "");
 			String str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new IntPtr((void*)filename));
 			ConvertAbility result = m_adapter.CheckConversion(t, str);
-			if (result == ConvertAbility.YES)
+			if (result == ConvertAbility.Yes)
 				return global::EConvertAbility.CA_SUCCESS;
-			// YES maps to success and -1 stays -1. Any other value becomes 1, so every other
+			// Yes maps to success and -1 stays -1. Any other value becomes 1, so every other
 			// negative or positive adapter result collapses to 1.
 			int r = -1;
 			if (((int)result) != -1)
