@@ -237,5 +237,25 @@ namespace Mivomex.Tests
             Assert.Equal(new[] { "log 2 0 ", "log 2 2020 Cannot convert c.txt", "log 2 0 ", "log 5 0 converted /dev/null" },
                 s_got.FindAll(line => line.StartsWith("log")));
         }
+
+        [Fact]
+        public void TheExampleTextAdapterConvertsOnlyOnceInitialized()
+        {
+            Assert.Equal(0, Load(typeof(TextAdapter.PlainTextAdapter).Assembly.Location, "TextAdapter.PlainTextAdapter"));
+            Module1.SetConversionCallback((void*)(delegate* unmanaged[Cdecl]<sbyte*, sbyte*, void*, int, void*, void>)&OnConversion, null);
+            Module1.SetPropertyCallback((void*)(delegate* unmanaged[Cdecl]<sbyte*, sbyte*, void*, void>)&OnProperty, null);
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "one\ntwo\n");
+            Assert.Equal(0, Check(EAdapterOutputType.AOUT_TEXT, "a.txt"));
+            Assert.Equal(-1, Check(EAdapterOutputType.AOUT_IMAGE, "a.txt"));
+            Assert.Equal(1, Check(EAdapterOutputType.AOUT_TEXT, "README"));
+            Assert.Equal(2003, ConvertFile(EAdapterOutputType.AOUT_TEXT, file));
+            Module1.InitializeAdapter();
+            Assert.Equal(2010, ConvertFile(EAdapterOutputType.AOUT_IMAGE, file));
+            Assert.Equal(0, ConvertFile(EAdapterOutputType.AOUT_TEXT, file));
+            Module1.UninitializeAdapter();
+            File.Delete(file);
+            Assert.Equal(new[] { "text/plain|" + Path.GetFileName(file) + "|one\ntwo\n|0", "lines=2|0" }, s_got);
+        }
     }
 }

@@ -165,5 +165,29 @@ namespace Mivomex.Tests
             Assert.False(value.IsString);
             Assert.Equal(bytes[100..], (byte[])value.Data);
         }
+
+        [Fact]
+        public void FolderConnectorListsAndLoadsTheFilesOfItsFolder()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(folder, "b.txt"), "bee");
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+            FolderConnector.FolderImportConnector c = new FolderConnector.FolderImportConnector();
+            c.SetConnectorProperty("folder", folder);
+            object dsref = c.Connect(true);
+            List<string> got = new List<string>();
+            for (ImportItem item = c.FirstItem(dsref); item != null; item = c.NextItem(dsref))
+            {
+                Assert.Equal(0, c.CheckItem(dsref, item));
+                Assert.Equal(0, c.LoadItem(dsref, item));
+                got.Add(item.Id + " " + item.Checksum + " " + ((byte[])item.Values[0].Data).Length + " " + item.HasTimestamp);
+            }
+            Assert.Equal(new[] { "a.txt 1 1 True", "b.txt 3 3 True" }, got);
+            ImportItem gone = c.FirstItem(dsref);
+            File.Delete(Path.Combine(folder, "a.txt"));
+            Assert.Equal(3024, c.CheckItem(dsref, gone));
+            Directory.Delete(folder, true);
+            Assert.Equal(3002, Assert.Throws<ConnectorException>(() => c.Connect(true)).Code);
+        }
     }
 }
