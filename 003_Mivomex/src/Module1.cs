@@ -2,7 +2,8 @@ using System;
 
 /// <summary>
 /// Entry points for the native filter. Each call except the load, version and error queries and the
-/// log callback first checks that an adapter wrapper is current, and otherwise records error 2003 and returns it.
+/// log callback first checks that an adapter wrapper is current, and otherwise records error 2003 and
+/// returns it.
 /// </summary>
 internal class Module1
 {
