@@ -35,7 +35,8 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 
 		/// <summary>
 		/// Loading the same file and class again makes the wrapper that holds that adapter current;
-		/// either way, properties kept while no adapter was loaded are handed on. A failed load still leaves its new wrapper current, with no adapter.
+		/// either way, properties kept while no adapter was loaded are handed on. A failed load
+		/// still leaves its new wrapper current, with no adapter.
 		/// </summary>
 		public static unsafe int FIFILoadDotnetFilter(sbyte* filename, sbyte* className)
 		{
@@ -259,8 +260,14 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 				GCHandle h = GCHandle.FromIntPtr(new IntPtr(handle));
 				Conversion conv = (Conversion)h.Target;
 				h.Free();
-				m_adapter.CloseConversion(conv);
-				conv.Close();
+				try
+				{
+					m_adapter.CloseConversion(conv);
+				}
+				finally
+				{
+					conv.Close();
+				}
 				return SetError(0, "");
 			}
 			catch (Exception x)
