@@ -1,4 +1,5 @@
 using System;
+using Mivomex.Trip.FileFilter;
 
 /// <summary>
 /// Entry points for the native filter. Each call except the load, version and error queries and the
@@ -16,7 +17,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFIInitializeAdapter();
     }
@@ -25,7 +26,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFIUninitializeAdapter();
     }
@@ -55,7 +56,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFISetConvertTextEncoding(encoding);
     }
@@ -64,7 +65,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFISetAdapterProperty(name, value);
     }
@@ -73,10 +74,10 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
             // The enum return cannot carry 2003, so -1 signals the failure and the code and text
             // stay readable through the last-error calls.
-            return (EConvertAbility)(-1);
+            return EConvertAbility.CA_ERROR;
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFICheckConversion(targetFormat, filename);
     }
@@ -85,7 +86,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
             // A null handle means no conversion was opened; the reason is held in the last error.
             return null;
         }
@@ -96,7 +97,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFIConversionClose(hFileConvHandle);
     }
@@ -105,7 +106,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFIConvert(hFileConvHandle, filename);
     }
@@ -114,7 +115,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFISetConversionCallback(callback, userdata);
     }
@@ -123,7 +124,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFISetPropertyCallback(callback, userdata);
     }
@@ -132,7 +133,7 @@ internal class Module1
     {
         if (Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current == null)
         {
-            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError(2003, "The .NET adapter library is not loaded.");
+            return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
         }
         return Mivomex.Trip.FileFilter.ApiWrapper.Wrapper.Current.FIFISetReadCallback(callback, userdata);
     }

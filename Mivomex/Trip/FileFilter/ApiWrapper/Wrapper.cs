@@ -5,7 +5,7 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 {
 	////////////////////////////////////////////////////////////////////////////////
 	/// <summary>
-	/// The implementation of the API wrapper for FilterFilter
+	/// The implementation of the API wrapper for FileFilter
 	/// </summary>
 	////////////////////////////////////////////////////////////////////////////////
 	public partial class Wrapper
@@ -38,14 +38,14 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 		private unsafe Wrapper()
 		{
 			m_nErrorCode = 0;
-			m_strErrorText = @"";
+			m_strErrorText = "";
 			m_adapter = null;
-			m_cbConversion = (void*)0;
-			m_pCbConversionUserdata = (void*)0;
-			m_cbProperty = (void*)0;
-			m_pCbPropertyUserdata = (void*)0;
-			m_cbRead = (void*)0;
-			m_pCbReadUserdata = (void*)0;
+			m_cbConversion = null;
+			m_pCbConversionUserdata = null;
+			m_cbProperty = null;
+			m_pCbPropertyUserdata = null;
+			m_cbRead = null;
+			m_pCbReadUserdata = null;
 		}
 
 		public static Wrapper Current
@@ -58,7 +58,7 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 		/// </summary>
 		/// <param name="outputType"></param>
 		/// <returns></returns>
-		private AdapterOutputType GetOutputType(global::EAdapterOutputType outputType)
+		private AdapterOutputType GetOutputType(EAdapterOutputType outputType)
 		{
 			// Clears the error first so callers can tell a mapping failure by checking for code
 			// 2001 afterwards.
@@ -88,7 +88,7 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 				// rather than the result.
 				default:
 					result = AdapterOutputType.ImageOrText;
-					SetError(2001, "Unknown output type");
+					SetError((int)FilterReturnCode.InvalidArgument, "Unknown output type");
 					break;
 			}
 			return result;
@@ -164,10 +164,9 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 
 		public int FIFIInitializeAdapter()
 		{
-			FilterAdapter thisAdapter = m_adapter;
-			if (thisAdapter == null)
-				return SetError(2003, "The .NET adapter library is not loaded.");
-			return SetAdapterError(thisAdapter.InitializeAdapter());
+			if (m_adapter == null)
+				return SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
+			return SetAdapterError(m_adapter.InitializeAdapter());
 		}
 
 		/// <summary>
@@ -175,10 +174,9 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 		/// </summary>
 		public int FIFIUninitializeAdapter()
 		{
-			FilterAdapter thisAdapter = m_adapter;
-			if (thisAdapter != null)
+			if (m_adapter != null)
 			{
-				return SetAdapterError(thisAdapter.UninitializeAdapter());
+				return SetAdapterError(m_adapter.UninitializeAdapter());
 			}
 			m_nErrorCode = 0;
 			m_strErrorText = "";
@@ -189,7 +187,7 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 		public unsafe int FIFISetConvertTextEncoding(sbyte* encoding)
 		{
 			if (m_adapter == null)
-				return SetError(2003, "The .NET adapter library is not loaded.");
+				return SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
 			String enc = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new IntPtr(encoding));
 			return SetAdapterError(m_adapter.SetConvertTextEncoding(enc));
 		}
@@ -203,13 +201,12 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 		{
 			String paramName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new IntPtr(name));
 			String paramValue = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new IntPtr(value));
-			FilterAdapter thisAdapter = m_adapter;
-			if (thisAdapter == null)
+			if (m_adapter == null)
 			{
 				m_properties[paramName] = paramValue;
 				return SetError(0, "");
 			}
-			return SetAdapterError(thisAdapter.SetAdapterProperty(paramName, paramValue));
+			return SetAdapterError(m_adapter.SetAdapterProperty(paramName, paramValue));
 		}
 
 		// CONVERSION
@@ -220,29 +217,28 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 		/// <param name="outputType">type of output</param>
 		/// <param name="filename">file to convert</param>
 		/// <returns>FALSE if file CANNOT be converted</returns>
-		public unsafe global::EConvertAbility FIFICheckConversion(global::EAdapterOutputType outputType, sbyte* filename)
+		public unsafe EConvertAbility FIFICheckConversion(EAdapterOutputType outputType, sbyte* filename)
 		{
 			if (m_adapter == null)
 			{
-				SetError(2003, "The .NET adapter library is not loaded.");
+				SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
 				return EConvertAbility.CA_ERROR;
 			}
 			// GetOutputType reports an unknown type only through m_nErrorCode, so that code must
 			// be checked before the error is cleared.
 			AdapterOutputType t = GetOutputType(outputType);
-			if (m_nErrorCode == 2001)
+			if (m_nErrorCode == (int)FilterReturnCode.InvalidArgument)
 				return EConvertAbility.CA_ERROR;
 			SetError(0, "");
-			String str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new IntPtr((void*)filename));
+			String str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(new IntPtr(filename));
 			ConvertAbility result = m_adapter.CheckConversion(t, str);
 			if (result == ConvertAbility.Yes)
-				return global::EConvertAbility.CA_SUCCESS;
-			// Yes maps to success and -1 stays -1. Any other value becomes 1, so every other
+				return EConvertAbility.CA_SUCCESS;
+			// Yes maps to success and No to error. Any other value becomes 1, so every other
 			// negative or positive adapter result collapses to 1.
-			int r = -1;
-			if (((int)result) != -1)
-				r = -r;
-			return (global::EConvertAbility)r;
+			if (result == ConvertAbility.No)
+				return EConvertAbility.CA_ERROR;
+			return (EConvertAbility)1;
 		}
 
 		public static int FIFIGetErrorCode()

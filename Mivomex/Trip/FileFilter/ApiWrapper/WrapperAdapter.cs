@@ -66,7 +66,7 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 			}
 			catch (Exception x)
 			{
-				return SetExceptionError(2011, x);
+				return SetExceptionError((int)FilterReturnCode.CouldNotOpen, x);
 			}
 			try
 			{
@@ -74,7 +74,7 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 			}
 			catch (Exception x)
 			{
-				return SetExceptionError(2003, x);
+				return SetExceptionError((int)FilterReturnCode.InitializationError, x);
 			}
 
 			wrapper.m_adapter.SetConversionCallback(wrapper.OnConversion, null);
@@ -200,22 +200,22 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 		private static int SetAdapterExceptionError(Exception x)
 		{
 			FileFilterException fx = x as FileFilterException;
-			return SetExceptionError(fx != null ? (int)fx.Code : 2999, x);
+			return SetExceptionError(fx != null ? (int)fx.Code : (int)FilterReturnCode.Unknown, x);
 		}
 
 		/// <summary>
 		/// Opens a conversion that reads through the native read callback when one is set, else
 		/// from the file; returns its handle, or null with the error recorded.
 		/// </summary>
-		public unsafe void* FIFIConversionOpenFile(global::EAdapterOutputType outputType, sbyte* filename)
+		public unsafe void* FIFIConversionOpenFile(EAdapterOutputType outputType, sbyte* filename)
 		{
 			if (m_adapter == null)
 			{
-				SetError(2003, "The .NET adapter library is not loaded.");
+				SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
 				return null;
 			}
 			AdapterOutputType t = GetOutputType(outputType);
-			if (m_nErrorCode == 2001)
+			if (m_nErrorCode == (int)FilterReturnCode.InvalidArgument)
 				return null;
 			String file = CStrToString(filename);
 			try
@@ -236,7 +236,7 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 		public unsafe int FIFIConvert(void* handle, sbyte* filename)
 		{
 			if (m_adapter == null)
-				return SetError(2003, "The .NET adapter library is not loaded.");
+				return SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
 			try
 			{
 				m_adapter.Convert((Conversion)GCHandle.FromIntPtr(new IntPtr(handle)).Target, CStrToString(filename));
@@ -254,7 +254,7 @@ namespace Mivomex.Trip.FileFilter.ApiWrapper
 		public unsafe int FIFIConversionClose(void* handle)
 		{
 			if (m_adapter == null)
-				return SetError(2003, "The .NET adapter library is not loaded.");
+				return SetError((int)FilterReturnCode.InitializationError, "The .NET adapter library is not loaded.");
 			try
 			{
 				GCHandle h = GCHandle.FromIntPtr(new IntPtr(handle));
